@@ -1,0 +1,174 @@
+using System;
+using System.Net.Sockets;
+using System.Net;
+
+namespace KComm.Connections
+{
+    /// <summary>
+    /// Wraps one TcpClient for a single asynchronous connection to the endpoint set in the
+    /// constructor, raising events for received data, connect and disconnect.
+    /// </summary>
+    public class ConnectionTCP
+    {
+        public TcpClient tcpSock;
+        private bool _isConnected = false;
+        public IPEndPoint iep;
+
+        public delegate void connTCPrecievedDataHandler(byte[] data);
+        public event connTCPrecievedDataHandler recievedData;
+
+        public delegate void connTCPDisconnectedHandler();
+        public event connTCPDisconnectedHandler connTCPDisconnected;
+
+
+        public delegate void connTCPConnectedHandler();
+        public event connTCPConnectedHandler connTCPConnected;
+
+        public ConnectionTCP(string ip, int port)
+        {
+            // IPAddress.Parse throws on a host name or malformed address, so ip must be a literal
+            // IPv4 or IPv6 address.
+            iep = new IPEndPoint(IPAddress.Parse(ip), port);
+            tcpSock = new TcpClient();
+        }
+
+
+
+        public bool isConnected()
+        {
+            // Both flags must be true: _isConnected is cleared on a zero-byte read or Disconnect,
+            // while tcpSock.Connected only reflects the last socket operation.
+            return _isConnected && tcpSock.Connected;
+        }
+
+
+        public void Connect()
+        {
+            try
+            {
+                // Returns at once; success is reported later through connTCPConnected, and failure
+                // is only logged, with no event raised.
+                tcpSock.BeginConnect(iep.Address, iep.Port, ConnectCallback, null);
+            }
+            catch (Exception ex)
+            {
+                KUtilities.Logger.Log("ConnectionTCP : Connect(...) : " + ex.Message);
+            }
+        }
+
+        private void ConnectCallback(IAsyncResult result)
+        {
+            try
+            {
+                // EndConnect throws if the connection failed, so _isConnected is set and the event
+                // raised only after a successful connect.
+                tcpSock.EndConnect(result);
+                _isConnected = true;
+                if (connTCPConnected != null)
+                    connTCPConnected();
+
+                var stream = tcpSock.GetStream();
+                byte[] bytes = new byte[tcpSock.ReceiveBufferSize];
+                // The buffer is passed as the state object so TCP_OnReceive can reuse it for every
+                // following read.
+                stream.BeginRead(bytes, 0, (int)tcpSock.ReceiveBufferSize, TCP_OnReceive, bytes);
+            }
+            catch (Exception ex)
+            {
+                _isConnected = false;
+                KUtilities.Logger.Log("ConnectionTCP : ConnectCallback(...) : " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Runs on a pool thread, so recievedData handlers are called off the UI thread.
+        /// </summary>
+        void TCP_OnReceive(IAsyncResult result) 
+        {
+            int iBytesRead;
+            NetworkStream stream;
+            try
+            {
+                stream = tcpSock.GetStream();
+                iBytesRead = stream.EndRead(result);
+            }
+            catch
+            {
+                // A failed EndRead ends the read loop silently, without raising
+                // connTCPDisconnected or clearing _isConnected.
+                return;
+            }
+            // A zero-byte read means the remote side closed the stream.
+            if (iBytesRead == 0)
+            {
+                _isConnected = false;
+                Disconnect();
+                return;
+            }
+            
+            byte[] bytes = (byte[])result.AsyncState;
+            if (recievedData != null)
+            {
+                // Resize data
+                byte[] data = new byte[0];
+                // data starts empty, so oldLen is always 0 and data ends up holding exactly the
+                // iBytesRead bytes just received.
+                int oldLen = data.Length;
+                Array.Resize(ref data, oldLen + iBytesRead);
+                // Fill with new data
+                Array.Copy(bytes, 0, data, oldLen, iBytesRead);
+                // Send callback
+                recievedData(data);
+            }
+            {
+                // Begin read
+                stream.BeginRead(bytes, 0, (int)bytes.Length, TCP_OnReceive, bytes);
+            }
+        }
+
+        /// <summary>
+        /// Any exception from Shutdown or Disconnect is swallowed, and then connTCPDisconnected is
+        /// not raised.
+        /// </summary>
+        public void Disconnect()
+        {
+            try
+            {
+                _isConnected = false;
+                tcpSock.Client.Shutdown(SocketShutdown.Both);
+                // Passing true asks for the socket to be reusable after disconnecting.
+                tcpSock.Client.Disconnect(true);
+
+                if (connTCPDisconnected!=null)
+                    connTCPDisconnected();
+            }
+            catch
+            {
+            }
+        }
+
+
+        public void Send(byte[] data)
+        {
+            try
+            {
+                var stream = tcpSock.GetStream();
+                // Send is fire-and-forget; errors in WriteCallback are not caught there and are
+                // not logged.
+                stream.BeginWrite(data, 0, data.Length, WriteCallback, null);
+            }
+            catch (Exception ex)
+            {
+                KUtilities.Logger.Log("ConnectionTCP : Send(...) : " + ex.Message);
+            }
+        }
+
+
+        private void WriteCallback(IAsyncResult result)
+        {
+            var stream = tcpSock.GetStream();
+            stream.EndWrite(result);
+            stream.Flush();
+        }
+    }
+}
