@@ -42,7 +42,7 @@ namespace VSPManager
         /// For CUSTOM, a null buttonsText or a length outside 1 to 3 leaves all three buttons
         /// visible with no text.
         /// </summary>
-        public KMessageBox(DialogType type, string title, string message, IconType icoType, string[] buttonsText)
+        public KMessageBox(DialogType type, string title, string message, IconType icoType, string[] buttonsText = null)
         {
             InitializeComponent();
 

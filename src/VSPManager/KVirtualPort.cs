@@ -3,7 +3,7 @@ using System.Linq;
 using System.Windows;
 using KComm.Connections;
 using System.ComponentModel;
-using ApplicationSettings;
+using static VSPManager.ApplicationSettings;
 using KUtilities;
 
 namespace VSPManager
@@ -31,6 +31,14 @@ namespace VSPManager
         private int tcpNoResponseCounter;
 
         private byte[] sendToTCPBuffer;
+
+        public KVirtualPort(VSPortLib.VSPortAx vPort, VPortSettings vPortSettings, Boolean routToTCP)
+        {
+            VPort = vPort;
+            VPortSettings = vPortSettings;
+            if (routToTCP)
+                vPort.OnRxChar += new VSPortLib._IVSPortAxEvents_OnRxCharEventHandler(axVSPortAx1_OnRxChar);
+        }
 
         // TCP events
         public void updateTCPSettings(String ipAddress, int portNum)

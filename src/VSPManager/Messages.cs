@@ -1,5 +1,4 @@
 using System;
-using KMessageBoxControl;
 using KUtilities;
 using System.Windows;
 

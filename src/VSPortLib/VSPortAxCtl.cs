@@ -6,6 +6,5 @@ namespace VSPortLib
     /// Signature for OnRxChar - event handler for the received VAR events.
     /// </summary>
     /// <param name="Count"></param>
-    [TypeIdentifier("5bfd1f7e-4a0a-4de1-9ba3-a9e71c22ccd7", "VSPortLib._IVSPortAxEvents_OnRxCharEventHandler")]
     public delegate void _IVSPortAxEvents_OnRxCharEventHandler([In] int Count);
 }
