@@ -52,7 +52,7 @@ namespace VSPManager
         }
         public static void writeToTelvilorLog(String message)
         {
-            if (Messages.writeTelvilorLog)
+            if (Logger.EnableTelvilorLog)
             {
                 Logger.Log(message);
             }

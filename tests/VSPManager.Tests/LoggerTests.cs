@@ -27,5 +27,22 @@ namespace VSPManager.Tests
                 Directory.Delete(folder, true);
             }
         }
+
+        [Fact]
+        public void logSwitchTurnsOnTheWindowsDeveloperLog()
+        {
+            // App.Main sets this for -log; MainWindow writes its lines through Messages.
+            Logger.EnableTelvilorLog = true;
+            try
+            {
+                string message = "developer log " + Guid.NewGuid();
+                Messages.writeToTelvilorLog(message);
+                Assert.Contains(message, File.ReadAllText("LogFile.txt"));
+            }
+            finally
+            {
+                Logger.EnableTelvilorLog = false;
+            }
+        }
     }
 }
