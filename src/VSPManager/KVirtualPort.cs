@@ -295,9 +295,8 @@ namespace VSPManager
 
         protected virtual void Dispose(bool disposing)
         {
-            // The TCP link is closed only while routing is on. A paused port keeps its connection
-            // open here.
-            if (toRoutData) tcpConnection.Disconnect();
+            // The TCP link is closed whenever it is open, also while routing is paused.
+            if (tcpConnection.isConnected()) tcpConnection.Disconnect();
 
             // Deletion fails while another program holds the port open; this is only logged.
             if (!vPort.Delete())

@@ -178,5 +178,18 @@ namespace VSPManager.Tests
                 }
             }
         }
+
+        [Fact]
+        public void disposingAPausedPortClosesItsLink()
+        {
+            using (RoutedPort routed = new RoutedPort())
+            using (TcpClient destination = routed.start())
+            {
+                // As an edit does: routing is paused before the old port is disposed.
+                routed.KPort.pauseRoutToTCP();
+                routed.KPort.Dispose();
+                Assert.Equal(0, destination.GetStream().Read(new byte[1], 0, 1));
+            }
+        }
     }
 }
