@@ -177,7 +177,7 @@ namespace VSPManager
                 executeCommand(port.VPortSettings.RunCmdPath);
                 // The 4 second wait gives the started command time to act before the final
                 // reconnect attempt; ExecApp is then cleared so the command runs at most once per
-                // outage, until the reconnected handler sets it back to true.
+                // outage, until the reconnected handler arms it again for a port with RunCmdLostConn.
                 Thread.Sleep(4000);
 
                 Messages.writeToTelvilorLog("bw_DoWork(...) : Try reesteblish connection.");
@@ -360,12 +360,13 @@ namespace VSPManager
 
         /// <summary>
         /// Raised by the port when its TCP link comes back: routing resumes, the helper command is
-        /// allowed to run again on the next outage, and the single retry flag is cleared.
+        /// allowed to run again on the next outage if the port's RunCmdLostConn is set, and the
+        /// single retry flag is cleared.
         /// </summary>
         void kVPort_waitForTCPConnectionReconnected(KVirtualPort sender, string comPortName, string ipAddress)
         {
             sender.continueRoutToTCP();
-            sender.ExecApp = true;
+            sender.ExecApp = sender.VPortSettings.RunCmdLostConn;
             sender.AlreadyTryReconnect = false;
             Messages.writeToUserLog("Port: " + comPortName + " reconnected.");
             lstConnErrorPorts.Remove(comPortName);
@@ -721,7 +722,7 @@ namespace VSPManager
                 defVPortSettings.RunCmdPath = txtBoxCmdPath.Text;
 
                 KVirtualPort kvPort = createNewVirtualPort(vPort, defVPortSettings, true);
-                applicationSettings.addNewVPort(defVPortSettings.Label, defVPortSettings.VPortName, defVPortSettings.TcpPortIP, defVPortSettings.TcpPortNumber, defVPortSettings.AutoReconnect, defVPortSettings.LineSilentTimeout, defVPortSettings.RunCmdLostConn, defVPortSettings.RunCmdLineSilent);
+                applicationSettings.VirtualPorts.Add(defVPortSettings);
 
                 // Half a second pause between creating the port and attaching to it.
                 Thread.Sleep(500);                
@@ -1173,7 +1174,7 @@ namespace VSPManager
             if (applicationSettings.LogsFolderPath == "" || applicationSettings.LogsFolderPath == null)
             {
                 applicationSettings.LogsFolderPath = DefaultLogsFolder;
-                applicationSettings.saveDefaultSettings();
+                applicationSettings.SaveAppSettings();
             }
             Messages.userLogPath = applicationSettings.LogsFolderPath;
             Messages.writeUserLog = applicationSettings.GenerateLogs;
