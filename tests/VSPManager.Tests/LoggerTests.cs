@@ -29,7 +29,7 @@ namespace VSPManager.Tests
         }
 
         [Fact]
-        public void logSwitchTurnsOnTheWindowsDeveloperLog()
+        public void logSwitchAlsoTurnsOnMessagesDeveloperLog()
         {
             // App.Main sets this for -log; MainWindow writes its lines through Messages.
             Logger.EnableTelvilorLog = true;
