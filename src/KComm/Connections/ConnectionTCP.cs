@@ -94,8 +94,10 @@ namespace KComm.Connections
             }
             catch
             {
-                // A failed EndRead ends the read loop silently, without raising
-                // connTCPDisconnected or clearing _isConnected.
+                // A failed EndRead, as on a reset link, loses the link like a zero-byte read; after
+                // this side's own Disconnect _isConnected is already false and nothing more is done.
+                if (_isConnected)
+                    Disconnect();
                 return;
             }
             // A zero-byte read means the remote side closed the stream.
@@ -127,17 +129,26 @@ namespace KComm.Connections
         }
 
         /// <summary>
-        /// Any exception from Shutdown or Disconnect is swallowed, and then connTCPDisconnected is
-        /// not raised.
+        /// Any exception from Shutdown, Disconnect or a handler is swallowed; connTCPDisconnected
+        /// is raised when the socket shuts down, or when the link was up before the call.
         /// </summary>
         public void Disconnect()
         {
+            bool wasConnected = _isConnected;
             try
             {
                 _isConnected = false;
-                tcpSock.Client.Shutdown(SocketShutdown.Both);
-                // Passing true asks for the socket to be reusable after disconnecting.
-                tcpSock.Client.Disconnect(true);
+                try
+                {
+                    tcpSock.Client.Shutdown(SocketShutdown.Both);
+                    // Passing true asks for the socket to be reusable after disconnecting.
+                    tcpSock.Client.Disconnect(true);
+                }
+                catch
+                {
+                    // A link that failed before it could be shut down is still reported as lost.
+                    if (!wasConnected) throw;
+                }
 
                 if (connTCPDisconnected!=null)
                     connTCPDisconnected();
@@ -153,8 +164,7 @@ namespace KComm.Connections
             try
             {
                 var stream = tcpSock.GetStream();
-                // Send is fire-and-forget; errors in WriteCallback are not caught there and are
-                // not logged.
+                // Send is fire-and-forget; errors in WriteCallback are only logged.
                 stream.BeginWrite(data, 0, data.Length, WriteCallback, null);
             }
             catch (Exception ex)
@@ -166,9 +176,16 @@ namespace KComm.Connections
 
         private void WriteCallback(IAsyncResult result)
         {
-            var stream = tcpSock.GetStream();
-            stream.EndWrite(result);
-            stream.Flush();
+            try
+            {
+                var stream = tcpSock.GetStream();
+                stream.EndWrite(result);
+                stream.Flush();
+            }
+            catch (Exception ex)
+            {
+                KUtilities.Logger.Log("ConnectionTCP : WriteCallback(...) : " + ex.Message);
+            }
         }
     }
 }
