@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Threading;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace KUtilities
 {
@@ -27,12 +28,12 @@ namespace KUtilities
         private static bool enableUserLog = false;
 
         
-        // used to control enabling/disabling the developer log. Shares its flag with EnableLog.
+        // used to control enabling/disabling the developer log.
 
         public static bool EnableTelvilorLog
         {
-            get { return enableUserLog; }
-            set { enableUserLog = value; }
+            get { return enableTelvilorLog; }
+            set { enableTelvilorLog = value; }
         }
 
         //used to toggle logging - my log file - developer log file
@@ -81,6 +82,8 @@ namespace KUtilities
         /// <param name="baseName">Base of the file name to use. The format will be: [baseName][DateTime-last-name], e.g. - d:\tmp\VSPManager04.08.14.txt
         /// </param>
         /// <param name="message">The message to be written to the log.</param>
+        // LogByDate and Log share the static LogWriter, so only one call of either runs at a time.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void LogByDate(string path, string baseName, string message)
         {
             // Example: baseName "VSPManager" on 4 August 2014 gives "VSPManager04.08.14.txt", so
@@ -115,6 +118,7 @@ namespace KUtilities
 
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Log(string message)
         {
             try
