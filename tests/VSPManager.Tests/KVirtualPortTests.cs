@@ -147,6 +147,8 @@ namespace VSPManager.Tests
                 RoutedPort.write(destination, 6);
                 Assert.True(routed.TcpReceived.TryTake(out data, RoutedPort.Timeout));
                 Assert.Equal(new byte[] { 6 }, data);
+                // Listeners hear of 6 before the port's write is skipped, so give that a moment.
+                Assert.False(routed.Port.Written.TryTake(out data, 200));
 
                 // Reads are handled one after another, so the next write to the port is 7's.
                 routed.KPort.continueRoutToTCP();
@@ -168,6 +170,8 @@ namespace VSPManager.Tests
                 Assert.False(neverWasConnected);
                 Assert.True(routed.KPort.IsTCPConnectionError);
 
+                // A first connect that beat beginRoutToTCP's check may have left the event set.
+                routed.Reconnected.Reset();
                 routed.KPort.tryResumeConnectionError();
                 Assert.True(routed.Reconnected.WaitOne(RoutedPort.Timeout));
                 Assert.False(routed.KPort.IsTCPConnectionError);
