@@ -125,6 +125,9 @@ namespace VSPManager
                 {
                     item.Label = label;
                     item.AutoReconnect = autoReconnect;
+                    item.LineSilentTimeout = SilentTimeout;
+                    item.RunCmdLostConn = runCmdLostConn;
+                    item.RunCmdLineSilent = runCmdLineSilent;
                     break;
                 }
             }
@@ -184,6 +187,9 @@ namespace VSPManager
             vPortToAdd.TcpPortIP = tcpPortIP;
             vPortToAdd.TcpPortNumber = tcpPortNumber;
             vPortToAdd.AutoReconnect = autoReconnect;
+            vPortToAdd.LineSilentTimeout = SilentTimeout;
+            vPortToAdd.RunCmdLostConn = runCmdLostConn;
+            vPortToAdd.RunCmdLineSilent = runCmdLineSilent;
             this.VirtualPorts.Add(vPortToAdd);
         }
 

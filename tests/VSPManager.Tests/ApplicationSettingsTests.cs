@@ -49,16 +49,26 @@ namespace VSPManager.Tests
                 Assert.Equal("fix.exe -r", loaded.VirtualPorts[1].RunCmdPath);
 
                 loaded.updateVPortByName("Moved", "COM6", "127.0.0.1", 6001);
+                loaded.updateVPortSettingsByName("COM6", "Moved", true, 5, false, true);
                 loaded.removeVPort("COM5");
+                loaded.addNewVPort("Third", "COM7", "127.0.0.1", 7000, false, 3, true, false);
                 loaded.SaveAppSettings();
 
                 ApplicationSettings changed = new ApplicationSettings();
                 Assert.True(changed.LoadAppSettings());
-                ApplicationSettings.VPortSettings only = Assert.Single(changed.VirtualPorts);
-                Assert.Equal("COM6", only.VPortName);
-                Assert.Equal("Moved", only.Label);
-                Assert.Equal(6001, only.TcpPortNumber);
-                Assert.True(only.AutoReconnect);
+                Assert.Equal(2, changed.VirtualPorts.Count);
+                ApplicationSettings.VPortSettings moved = changed.VirtualPorts[0];
+                Assert.Equal("COM6", moved.VPortName);
+                Assert.Equal("Moved", moved.Label);
+                Assert.Equal(6001, moved.TcpPortNumber);
+                Assert.True(moved.AutoReconnect);
+                Assert.Equal(5, moved.LineSilentTimeout);
+                Assert.False(moved.RunCmdLostConn);
+                Assert.True(moved.RunCmdLineSilent);
+                ApplicationSettings.VPortSettings added = changed.VirtualPorts[1];
+                Assert.Equal("COM7", added.VPortName);
+                Assert.Equal(3, added.LineSilentTimeout);
+                Assert.True(added.RunCmdLostConn);
             }
             finally
             {
