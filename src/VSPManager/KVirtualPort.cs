@@ -222,9 +222,10 @@ namespace VSPManager
             IsTCPConnectionError = false;
 
             // Coudn't connect;
-            if (!tcpConnection.isConnected() && waitForTCPConnectionDisconnected != null)
+            if (!tcpConnection.isConnected())
             {
-                waitForTCPConnectionDisconnected(this, true, VPortSettings.VPortName, VPortSettings.TcpPortIP);
+                if (waitForTCPConnectionDisconnected != null)
+                    waitForTCPConnectionDisconnected(this, true, VPortSettings.VPortName, VPortSettings.TcpPortIP);
 
                 IsTCPConnectionError = true;
                 tcpConnExist = false;

@@ -184,6 +184,22 @@ namespace VSPManager.Tests
         }
 
         [Fact]
+        public void refusedStartIsFlaggedAlsoWithNoHandler()
+        {
+            // Nothing listens on the port once the listener has stopped, so the connect is refused.
+            TcpListener stopped = new TcpListener(IPAddress.Loopback, 0);
+            stopped.Start();
+            ApplicationSettings.VPortSettings settings = new ApplicationSettings.VPortSettings();
+            settings.TcpPortIP = "127.0.0.1";
+            settings.TcpPortNumber = ((IPEndPoint)stopped.LocalEndpoint).Port;
+            stopped.Stop();
+
+            KVirtualPort kPort = new KVirtualPort(new TestVSPortAx(), settings, true);
+            kPort.beginRoutToTCP();
+            Assert.True(kPort.IsTCPConnectionError);
+        }
+
+        [Fact]
         public void disposingAPausedPortClosesItsLink()
         {
             using (RoutedPort routed = new RoutedPort())
