@@ -156,7 +156,8 @@ namespace VSPManager
         {
             // DragMove needs the left button to be pressed, and the Rectangle's MouseDown also
             // fires for other buttons.
-            DragMove();
+            if (e.ChangedButton == MouseButton.Left)
+                DragMove();
         }
     }
 }

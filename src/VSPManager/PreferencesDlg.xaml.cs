@@ -91,7 +91,10 @@ namespace VSPManager
         }
         private void btnOpenLogsFolder_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start(txtBoxLogPath.Text);
+            if (Directory.Exists(txtBoxLogPath.Text))
+                Process.Start(txtBoxLogPath.Text);
+            else
+                Messages.showMessageBox(this, false, "The path for saving the log files is not valid. Please enter a valid path.");
         }
         /// <summary>
         /// A path that does not exist is rejected and the last accepted path is restored, so
@@ -111,7 +114,7 @@ namespace VSPManager
         {
             // Mirrors the inverted mapping of DaysBackToLog; value 365 shows 1 day and value 1
             // shows 365.
-            this.txtBoxDays.Text = (366 - e.NewValue).ToString();
+            this.txtBoxDays.Text = (366 - (int)e.NewValue).ToString();
             daysBackToLog = 366 - (int)e.NewValue;
         }
         private void txtBoxDays_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
@@ -151,9 +154,10 @@ namespace VSPManager
         }
         private void btnOK_Click(object sender, RoutedEventArgs e)
         {
-            // Takes the box text as it stands. A Browse result or an edit that never lost focus
-            // reaches logsFolderPath only here.
-            logsFolderPath = txtBoxLogPath.Text;
+            // Takes the box text if the folder exists. A Browse result or an edit that never lost
+            // focus reaches logsFolderPath only here.
+            if (Directory.Exists(txtBoxLogPath.Text))
+                logsFolderPath = txtBoxLogPath.Text;
             this.DialogResult = true;
             this.Close();
         }
