@@ -133,7 +133,7 @@ namespace VSPManager
                     {
                         //If not immediatly reconnect - try to reconnect once and than wait for 
                         //tcp timeout to end.
-                        if (!port.AlreadyTryReconnect) 
+                        if (!port.AlreadyTryReconnect && !bw.IsBusy) 
                         {
                             Messages.writeToTelvilorLog("dispatcherTimer_Tick(...) : Trying reesteblish connection.");
                             
@@ -141,8 +141,7 @@ namespace VSPManager
                             port.AlreadyTryReconnect = true;
                             // The timer is switched off while the background attempt runs so later
                             // ticks do not start more attempts on top of it; bw_Completed switches
-                            // it back on. If bw is already busy, RunWorkerAsync is skipped and the
-                            // timer stays off until that earlier job completes.
+                            // it back on. A port that finds bw busy waits for a later tick.
                             dispatcherTimer.IsEnabled = false;
 
                             Messages.writeToTelvilorLog("dispatcherTimer_Tick(...) : Begin async process.");
@@ -810,7 +809,7 @@ namespace VSPManager
         /// <summary>
         /// ADD and REPLACE lock the port list and toolbar; NONE clears the selection and fields and
         /// locks the input grid. REPLACE also pauses routing of the selected port until
-        /// saveVPortSettings resumes it.
+        /// saveVPortSettings or KBtnCancel_Click resumes it.
         /// </summary>
         private void changeEditMode(EditMode mode)
         {
@@ -868,6 +867,8 @@ namespace VSPManager
             txtIP4.Text = "";
             KTxtBoxPort.Text = "";     
             chkReconnect.IsChecked = false;            
+            chkRunCmdLostConn.IsChecked = false;
+            txtBoxCmdPath.Text = "";
             KComboAvailblePorts.Text = "";
         }
         #endregion
@@ -964,6 +965,9 @@ namespace VSPManager
         /// </summary>
         private void KBtnCancel_Click(object sender, RoutedEventArgs e)
         {
+            // Resumes the routing that REPLACE paused, as saveVPortSettings does.
+            if (editMode == EditMode.REPLACE && lstAvailbleVirtPorts.SelectedItem != null)
+                ((KVirtualPort)lstAvailbleVirtPorts.SelectedItem).continueRoutToTCP();
             changeEditMode(EditMode.NONE);
         }
 
@@ -1072,7 +1076,7 @@ namespace VSPManager
             {
                 
                 // Ports are disposed before the bus reset so none hold the virtual ports open;
-                // this happens even if the reset then fails.
+                // if the reset then fails, they are made again from the settings.
                 for (int i = 0; i < kVirtualPorts.Count; i++)
                     kVirtualPorts[i].Dispose();                    
                 
@@ -1082,6 +1086,8 @@ namespace VSPManager
                 {
                     Messages.writeToTelvilorLog("initPorts(...) : Could not reset bus.");
                     Messages.showMessageBox(this, true, "Failed to reset bus settings. Make sure there are no applications runing which use virtual ports.", false);
+                    kVirtualPorts.Clear();
+                    initPorts();
                 } 
                 else 
                 {
@@ -1170,8 +1176,9 @@ namespace VSPManager
 
         private void reloadSettings()
         {
-            // An empty logs folder setting is replaced by the default folder and saved.
-            if (applicationSettings.LogsFolderPath == "" || applicationSettings.LogsFolderPath == null)
+            // An empty logs folder setting, or one whose folder is gone, is replaced by the default
+            // folder and saved.
+            if (applicationSettings.LogsFolderPath == "" || applicationSettings.LogsFolderPath == null || !Directory.Exists(applicationSettings.LogsFolderPath))
             {
                 applicationSettings.LogsFolderPath = DefaultLogsFolder;
                 applicationSettings.SaveAppSettings();
@@ -1213,6 +1220,11 @@ namespace VSPManager
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                if (rkApp != null)
+                    rkApp.Close();
             }
         }
 
