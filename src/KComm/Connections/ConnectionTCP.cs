@@ -122,9 +122,16 @@ namespace KComm.Connections
                 // Send callback
                 recievedData(data);
             }
+            try
             {
                 // Begin read
                 stream.BeginRead(bytes, 0, (int)bytes.Length, TCP_OnReceive, bytes);
+            }
+            catch
+            {
+                // A link lost while the data above was handled fails here as it would in EndRead.
+                if (_isConnected)
+                    Disconnect();
             }
         }
 
