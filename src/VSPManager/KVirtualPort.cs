@@ -219,33 +219,41 @@ namespace VSPManager
             tcpConnection.connTCPDisconnected += new ConnectionTCP.connTCPDisconnectedHandler(tcpConnection_connTCPDisconnected);
             tcpConnection.connTCPConnected += new ConnectionTCP.connTCPConnectedHandler(tcpConnection_connTCPConnected);
 
-            IsTCPConnectionError = false;
-
-            // Coudn't connect;
-            if (!tcpConnection.isConnected())
+            // A connect that comes up during the check below waits for it, so that its connected
+            // event is not undone here.
+            lock (this)
             {
-                if (waitForTCPConnectionDisconnected != null)
-                    waitForTCPConnectionDisconnected(this, true, VPortSettings.VPortName, VPortSettings.TcpPortIP);
+                IsTCPConnectionError = false;
 
-                IsTCPConnectionError = true;
-                tcpConnExist = false;
-                toRoutData = false;
+                // Coudn't connect;
+                if (!tcpConnection.isConnected())
+                {
+                    if (waitForTCPConnectionDisconnected != null)
+                        waitForTCPConnectionDisconnected(this, true, VPortSettings.VPortName, VPortSettings.TcpPortIP);
+
+                    IsTCPConnectionError = true;
+                    tcpConnExist = false;
+                    toRoutData = false;
+                }
+                else
+                {
+                    tcpConnExist = true;
+                    toRoutData = true;
+                }
+                // else ignore, losing connection will launch connection problem msg in tcpConnection_connTCPDisconnected(...)
             }
-            else
-            {
-                tcpConnExist = true;
-                toRoutData = true;
-            }
-            // else ignore, losing connection will launch connection problem msg in tcpConnection_connTCPDisconnected(...)
         }
         private void tcpConnection_connTCPConnected()
         {
-            // Sets tcpConnExist but leaves toRoutData as it is, so after a pause or failed start,
-            // data flows only once continueRoutToTCP is called.
-            tcpConnExist = true;
-            IsTCPConnectionError = false;
-            if (waitForTCPConnectionReconnected != null)
-                waitForTCPConnectionReconnected(this, VPortSettings.VPortName, VPortSettings.TcpPortIP);
+            lock (this)
+            {
+                // Sets tcpConnExist but leaves toRoutData as it is, so after a pause or failed start,
+                // data flows only once continueRoutToTCP is called.
+                tcpConnExist = true;
+                IsTCPConnectionError = false;
+                if (waitForTCPConnectionReconnected != null)
+                    waitForTCPConnectionReconnected(this, VPortSettings.VPortName, VPortSettings.TcpPortIP);
+            }
         }
 
         public void pauseRoutToTCP()

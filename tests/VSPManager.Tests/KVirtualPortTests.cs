@@ -184,6 +184,21 @@ namespace VSPManager.Tests
         }
 
         [Fact]
+        public void startWhoseConnectComesUpDuringItsReportStillRoutes()
+        {
+            using (RoutedPort routed = new RoutedPort())
+            {
+                // A slow listener, as a log write can be: the connect comes up while it runs.
+                routed.KPort.waitForTCPConnectionDisconnected += (sender, neverWasConnected, comPortName, ipAddress) => Thread.Sleep(500);
+                using (TcpClient destination = routed.start())
+                {
+                    routed.Port.receiveFromSerialSide(new byte[] { 1 });
+                    Assert.Equal(new byte[] { 1 }, RoutedPort.read(destination, 1));
+                }
+            }
+        }
+
+        [Fact]
         public void refusedStartIsFlaggedAlsoWithNoHandler()
         {
             // Nothing listens on the port once the listener has stopped, so the connect is refused.
