@@ -71,7 +71,7 @@ namespace KComm.Connections
                 byte[] bytes = new byte[tcpSock.ReceiveBufferSize];
                 // The buffer is passed as the state object so TCP_OnReceive can reuse it for every
                 // following read.
-                stream.BeginRead(bytes, 0, (int)tcpSock.ReceiveBufferSize, TCP_OnReceive, bytes);
+                stream.BeginRead(bytes, 0, tcpSock.ReceiveBufferSize, TCP_OnReceive, bytes);
             }
             catch (Exception ex)
             {
@@ -111,21 +111,16 @@ namespace KComm.Connections
             byte[] bytes = (byte[])result.AsyncState;
             if (recievedData != null)
             {
-                // Resize data
-                byte[] data = new byte[0];
-                // data starts empty, so oldLen is always 0 and data ends up holding exactly the
-                // iBytesRead bytes just received.
-                int oldLen = data.Length;
-                Array.Resize(ref data, oldLen + iBytesRead);
                 // Fill with new data
-                Array.Copy(bytes, 0, data, oldLen, iBytesRead);
+                byte[] data = new byte[iBytesRead];
+                Array.Copy(bytes, 0, data, 0, iBytesRead);
                 // Send callback
                 recievedData(data);
             }
             try
             {
                 // Begin read
-                stream.BeginRead(bytes, 0, (int)bytes.Length, TCP_OnReceive, bytes);
+                stream.BeginRead(bytes, 0, bytes.Length, TCP_OnReceive, bytes);
             }
             catch
             {
