@@ -34,7 +34,7 @@ namespace VSPManager
                 KMessageBox message = new KMessageBox(KMessageBox.DialogType.OK, "ERROR",
                                             "Virtual Serial Port Manager application is already running.", KMessageBox.IconType.ERROR, null);
                 writeToTelvilorLog("Main(...) : Found a running instance of the program.");
-                message.ShowDialog(); ;
+                message.ShowDialog();
             }
             else
             {

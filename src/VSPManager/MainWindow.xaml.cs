@@ -225,7 +225,7 @@ namespace VSPManager
             try
             {
                 // Start the process with the info we specified.
-                System.Diagnostics.Process exeProcess = System.Diagnostics.Process.Start(startInfo);                
+                Process.Start(startInfo);
             }
             catch  { }
         }
@@ -326,7 +326,6 @@ namespace VSPManager
         {
             Messages.writeToTelvilorLog("initPorts(...) : Trying to create ports according to stored settings.");
             VSPortLib.VSPortAx vPort;
-            KVirtualPort kVPort;
             
             //Try to create or attach each port that is in the list of settings.
             foreach (ApplicationSettings.VPortSettings vPortSettings in applicationSettings.VirtualPorts)
@@ -347,7 +346,7 @@ namespace VSPManager
                     // so restored and new ports behave alike.
                     vPort.SetWiring(32, 16, 0, 0);
                     
-                    kVPort = createNewVirtualPort(vPort, vPortSettings, true);
+                    createNewVirtualPort(vPort, vPortSettings, true);
                 } 
                 else 
                 {
@@ -673,7 +672,7 @@ namespace VSPManager
             else if (editMode == EditMode.REPLACE)
             {
                 Messages.writeToTelvilorLog("KBtnAction_Click(...), Selected Action is - Replace.");
-                if (((KVirtualPort)lstAvailbleVirtPorts.SelectedItem) != null)
+                if (lstAvailbleVirtPorts.SelectedItem != null)
                 {
                     if (!isVPortParamsValid()) 
                     {
@@ -720,7 +719,7 @@ namespace VSPManager
                 defVPortSettings.RunCmdLostConn = chkRunCmdLostConn.IsChecked.Value;
                 defVPortSettings.RunCmdPath = txtBoxCmdPath.Text;
 
-                KVirtualPort kvPort = createNewVirtualPort(vPort, defVPortSettings, true);
+                createNewVirtualPort(vPort, defVPortSettings, true);
                 applicationSettings.VirtualPorts.Add(defVPortSettings);
 
                 // Half a second pause between creating the port and attaching to it.

@@ -37,7 +37,7 @@ namespace VSPManager
             theDialog.Owner = dlgOwner;
             theDialog.ShowDialog();
             // Closing the box any way other than OK returns false.
-            return theDialog.DialogResult == KMessageBox.Result.OK ? true : false;
+            return theDialog.DialogResult == KMessageBox.Result.OK;
         }
         /// <summary>
         /// Does nothing until writeUserLog is turned on. Files are named from userLogPath and
