@@ -868,7 +868,6 @@ namespace VSPManager
             chkReconnect.IsChecked = false;            
             chkRunCmdLostConn.IsChecked = false;
             txtBoxCmdPath.Text = "";
-            KComboAvailblePorts.Text = "";
         }
         #endregion
         
@@ -1184,7 +1183,7 @@ namespace VSPManager
             }
             Messages.userLogPath = applicationSettings.LogsFolderPath;
             Messages.writeUserLog = applicationSettings.GenerateLogs;
-            if (applicationSettings.GenerateLogs && applicationSettings.LimitLogDays) cleanOldLogsInDir(applicationSettings.LogsFolderPath, "my_log_", applicationSettings.DaysBackToLog);
+            if (applicationSettings.GenerateLogs && applicationSettings.LimitLogDays) cleanOldLogsInDir(applicationSettings.LogsFolderPath, Messages.userLogBaseName, applicationSettings.DaysBackToLog);
             setAutoStart(applicationSettings.LaunchOnStartup);
             if (applicationSettings.ShowInSysTray) 
                 MyNotifyIcon.Visibility = Visibility.Visible;
