@@ -37,7 +37,7 @@ namespace VSPManager
             VPort = vPort;
             VPortSettings = vPortSettings;
             if (routToTCP)
-                vPort.OnRxChar += new VSPortLib._IVSPortAxEvents_OnRxCharEventHandler(axVSPortAx1_OnRxChar);
+                vPort.OnRxChar += new VSPortLib._IVSPortAxEvents_OnRxCharEventHandler(vPort_OnRxChar);
         }
 
         // TCP events
@@ -173,7 +173,7 @@ namespace VSPManager
             }
 
         }
-        public void axVSPortAx1_OnRxChar(int count)
+        public void vPort_OnRxChar(int count)
         {
             // Read all available data from virtual port buffer
             sendToTCPBuffer = vPort.ReadArray(count) as byte[];

@@ -375,7 +375,7 @@ namespace VSPManager
         /// not forwarded to a dead socket; the disconnect is logged only if the port had been
         /// connected before.
         /// </summary>
-        void kVPort_waitForTCPConnectionTimeOut(KVirtualPort sender, bool neverWasConnected, string comPortName, string ipAddress)
+        void kVPort_waitForTCPConnectionDisconnected(KVirtualPort sender, bool neverWasConnected, string comPortName, string ipAddress)
         {           
             sender.pauseRoutToTCP();
             if(!neverWasConnected) Messages.writeToUserLog("Port: " + comPortName + " disconnected.");
@@ -495,17 +495,17 @@ namespace VSPManager
             }
 
             //Check if the the destination port is a number.
-            bool destPortSuc = false;
+            bool destPortInvalid = false;
             try {                
                 // A negative number sets the error flag; values above 65535 are already cleared by
                 // KTxtBoxPort_TextChanged while typing.
                 int destPort = int.Parse(KTxtBoxPort.Text);
-                if (destPort < 0) { destPortSuc = true; Messages.writeToTelvilorLog("isVPortParamsValid() - could NOT parse - KTxtBoxPort.Text."); }
+                if (destPort < 0) { destPortInvalid = true; Messages.writeToTelvilorLog("isVPortParamsValid() - could NOT parse - KTxtBoxPort.Text."); }
             }catch{                
                 Messages.writeToTelvilorLog("isVPortParamsValid() - KTxtBoxPort.Text is not a number.");
-                destPortSuc = true;
+                destPortInvalid = true;
             }
-            if (destPortSuc)
+            if (destPortInvalid)
             {
                 Messages.showMessageBox(this, false, "Please fill in a valid port number!");
                 return false;
@@ -751,7 +751,7 @@ namespace VSPManager
             KVirtualPort kVPort = new KVirtualPort(vPort, vPortSettings, routToTCP);
             kVPort.vPortRecievedData += new KVirtualPort.VPortRecievedDataHandler(kVPort_recievedData);
             kVPort.tcpRecievedData += new KVirtualPort.TcpRecievedDataHandler(kVPortTCP_recievedData);
-            kVPort.waitForTCPConnectionDisconnected += new KVirtualPort.WaitForTCPConnectionDisconnectedHandler(kVPort_waitForTCPConnectionTimeOut);
+            kVPort.waitForTCPConnectionDisconnected += new KVirtualPort.WaitForTCPConnectionDisconnectedHandler(kVPort_waitForTCPConnectionDisconnected);
             kVPort.waitForTCPConnectionReconnected += new KVirtualPort.WaitForTCPConnectionReconnectedHandler(kVPort_waitForTCPConnectionReconnected);
             kVirtualPorts.Add(kVPort);
             kVPort.beginRoutToTCP();                        
@@ -1047,7 +1047,7 @@ namespace VSPManager
         /// <summary>
         /// Helps to jump to next box while typing ip address.
         /// </summary>
-        private void txtIP3_KeyDown(object sender, KeyEventArgs e)
+        private void txtIP_KeyDown(object sender, KeyEventArgs e)
         {
             // A period moves focus to the next IP box instead of being typed; the target box is
             // cleared. In txtIP4 this handler is not attached.

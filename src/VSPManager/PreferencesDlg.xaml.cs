@@ -110,7 +110,7 @@ namespace VSPManager
             else
                 logsFolderPath = txtBoxLogPath.Text;
         }
-        private void scrollBar1_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        private void scrollBarDays_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // Mirrors the inverted mapping of DaysBackToLog; value 365 shows 1 day and value 1
             // shows 365.
